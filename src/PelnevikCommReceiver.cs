@@ -1,0 +1,131 @@
+using System;
+using System.Net.Sockets;
+using System.Diagnostics;
+
+namespace PribeTix
+{
+	/// <summary>
+	/// Runs the async receive loop on the server socket and raises one event for each complete
+	/// frame the parser recognizes.
+	/// </summary>
+	class PelnevikCommReceiver
+	{
+		// Atributos de la clase
+		byte[] m_rcvBuffer;
+		bool m_running;
+		Stopwatch m_packgedTimeout;
+		Stopwatch m_guardusTimeout;
+		private Socket m_socket;
+		private object m_notifier;
+
+		// Eventos de la clase
+		public event EventHandler OnReceivingDataServer;
+		public event EventHandler OnGuardusCommand;
+		public event EventHandler OnGxCommand;
+		public event EventHandler OnDliCommand;
+
+		// Propiedades de la clase
+		public bool IsRunning
+		{
+			get { return m_running; }
+		}
+		public object Notifier
+		{
+			get { return m_notifier; }
+		}
+
+		/// <summary>
+		/// Constructor por defecto de PelnevikCommReceiver
+		/// </summary>
+		/// <param name="socket"></param>
+		/// <param name="notifier"></param>
+		public PelnevikCommReceiver(Socket socket, object notifier)
+		{
+			m_rcvBuffer = new byte[1024];
+			m_packgedTimeout = new Stopwatch();
+			m_guardusTimeout = new Stopwatch();
+			m_packgedTimeout.Start();
+			m_guardusTimeout.Start();
+			m_socket = socket;
+			m_notifier = notifier;
+		}
+
+		/// <summary>
+		/// Inicia la escucha por eventos del cliente tcp
+		/// </summary>
+		public void Start()
+		{
+			m_running = true;
+			m_socket.BeginReceive(m_rcvBuffer, 0, m_rcvBuffer.Length, SocketFlags.None, AsyncReceiver, new PelnevikCommReceiverAsyncObject(m_socket));
+		}
+
+		/// <summary>
+		/// Detiene la escucha por eventos del cliente tcp
+		/// </summary>
+		public void Stop()
+		{
+			m_running = false;
+		}
+
+		/// <summary>
+		/// Método donde eventlee eventos de datos recibidos y procesa los datos en consecuencia
+		/// </summary>
+		/// <param name="ar"></param>
+		public void AsyncReceiver(IAsyncResult ar)
+		{
+			if (OnReceivingDataServer != null)
+			{
+				OnReceivingDataServer(this, EventArgs.Empty);
+			}
+			SocketError errorCode;
+			PelnevikCommReceiverAsyncObject ctx = (PelnevikCommReceiverAsyncObject)ar.AsyncState;
+			int bytesReceived = ctx.Socket.EndReceive(ar, out errorCode);
+			// The TimeSpan is 1 day plus 250 ms, so a partial frame is discarded only after a gap
+			// that long.
+			if (m_packgedTimeout.Elapsed >= new TimeSpan(1, 0, 0, 0, 250))
+			{
+				ctx.Reset();
+			}
+			m_packgedTimeout.Restart();
+			int processResult = ctx.Process(m_rcvBuffer, 0, bytesReceived);
+			// Process returns 0xFFFF for a Guardus frame, which is dispatched only when its CRC
+			// matches, 0xFFFE for a GX frame, and 0xFFFD for a DLI frame. Any other value means
+			// the frame is incomplete and the receive simply continues.
+			if (processResult == 0xFFFF)
+			{
+				if (ctx.Frame.CheckCrc() == true && OnGuardusCommand != null)
+				{
+					OnGuardusCommand(this, ctx);
+				}
+				m_guardusTimeout.Restart();
+				ctx.Reset();
+			}
+            else if (processResult == 0xFFFE)
+			{	//Both, pelnevik & sw, need to know that a "special" command has been used or they could fail
+				if (OnGxCommand != null)
+				{
+					OnGxCommand(this, ctx);
+				}
+				m_guardusTimeout.Restart();
+				ctx.Reset();
+			}
+			else if (processResult == 0xFFFD && OnDliCommand != null)
+			{
+				OnDliCommand(this, ctx);
+			}
+			try
+			{
+				if (m_running == true)
+				{
+					m_socket.BeginReceive(m_rcvBuffer, 0, m_rcvBuffer.Length, SocketFlags.None, AsyncReceiver, ctx);
+				}
+			}
+			catch (Exception ex)
+			{
+				// A failed re-arm ends the session; AutoDownload is polling IsRunning and will
+				// notice.
+				m_running = false;
+			}
+		}
+	}
+}

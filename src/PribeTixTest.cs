@@ -1,0 +1,10 @@
+namespace PribeTix
+{
+	class PribeTixTest
+	{
+		public static void Run(PribeTix pribeTix)
+		{
+			System.Threading.Thread.Sleep(1000);
+		}
+	}
+}
