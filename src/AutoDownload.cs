@@ -1,8 +1,9 @@
 using System;
 using System.Text;
 using System.Threading;
+using PribeTix;
 
-namespace PribeTix
+namespace AutoDownload
 {
 	/// <summary>
 	/// Background loop that waits for an interface and a Guardus, reads the Guardus serial, then
@@ -43,6 +44,7 @@ namespace PribeTix
 			}
 			m_stopped = false;
 			m_workTread = new Thread(new ThreadStart(Run));
+			m_workTread.IsBackground = true;
 			m_workTread.Start();
             SendCallbackMessage(ResourcesManager.GetString("strAutoDownloadStarted"));
 		}
@@ -50,9 +52,9 @@ namespace PribeTix
 		public void Stop()
 		{
 			m_stopped = true;
-			// Throws if Start was never called. After a 500 ms grace period the thread is
-			// interrupted, which breaks it out of its sleep.
-			if (m_workTread.Join(500) == false)
+			// After a 500 ms grace period the thread is interrupted, which breaks it out of its
+			// sleep.
+			if (m_workTread != null && m_workTread.Join(500) == false)
 			{
 				m_workTread.Interrupt();
 			}
@@ -162,7 +164,7 @@ namespace PribeTix
                             // Blocks while the session runs. If the connect fails, PelnevikCommReceiver
                             // is null and the next line throws, which is swallowed below before
                             // the 5 s wait.
-                            server.ConnectToPelnevikComm(callback, "appserver.example", 5120);
+                            server.ConnectToPelnevikComm(callback, global::PribeTix.Properties.Settings.Default.AppServerAddress, 5120);
                             // Wait for end of auto-service once any guardus is plugged in
                             while (server.PelnevikCommReceiver.IsRunning == true)
                             {
@@ -180,11 +182,6 @@ namespace PribeTix
 					Thread.Sleep(5000);
 				}
 			}
-		}
-
-		public interface IListener
-		{
-			void CallbackMessage(string message);
 		}
 
         /// <summary>
@@ -210,5 +207,10 @@ namespace PribeTix
                 }
             }
         }
+	}
+
+	public interface IListener
+	{
+		void CallbackMessage(string message);
 	}
 }

@@ -27,6 +27,7 @@ namespace PribeTix
                 Icon = System.Drawing.SystemIcons.Information,
                 BalloonTipText = "My long description...",
             };
+            Application.ApplicationExit += delegate { m_notification.Visible = false; };
         }
 
         public void OnSettingsClicked(object sender, EventArgs e)

@@ -70,7 +70,7 @@ namespace PribeTix
             bool result;
             // The connection-request state goes out before the connect attempt, and the same frame
             // is sent again later carrying the final state.
-            WebSocket.Json.JsFrame jFrame = new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_CONECTION_REQUEST);
+            WebSocket.Json.JsFrame jFrame = new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.CONNECTING_SERVER);
             jsonReceiver.SendJson(jFrame);
                 try
                 {
@@ -84,7 +84,7 @@ namespace PribeTix
                     {
                         m_pelnevikComm.Close();
                         // Runs after Close, so reading RemoteEndPoint may throw on its own; either
-                        // way the catch below reports ST_WBSV_ERROR.
+                        // way the catch below reports COULD_NOT_CONNECT_SERVER.
                         throw new Exception(string.Format("Invalid connection received from {0}", m_pelnevikComm.Client.RemoteEndPoint.ToString()));
                     }
                     // Handlers are attached before Start so that no received frame is dispatched
@@ -95,15 +95,15 @@ namespace PribeTix
                     m_pelnevikCommReceiver.OnGxCommand += new EventHandler(PelnevikCommReceiver_OnGxCommand);
                     m_pelnevikCommReceiver.OnDliCommand += new EventHandler(PelnevikCommReceiver_OnDliCommand);
                     m_pelnevikCommReceiver.Start();
-                    jFrame.st = (int)WebSocket.Json.STATE.ST_WBSV_TCP_CONECTED;
+                    jFrame.st = (int)WebSocket.Json.STATE.CONNECTED_TO_SERVER;
                     result = true;
                 }
                 catch (Exception)
                 {
                     result = false;
-                    jFrame.st = (int)WebSocket.Json.STATE.ST_WBSV_ERROR;
+                    jFrame.st = (int)WebSocket.Json.STATE.COULD_NOT_CONNECT_SERVER;
                 }
-            // Sent on both paths, with st set to ST_WBSV_TCP_CONECTED or ST_WBSV_ERROR.
+            // Sent on both paths, with st set to CONNECTED_TO_SERVER or COULD_NOT_CONNECT_SERVER.
             jsonReceiver.SendJson(jFrame);
 			return result;
 		}
@@ -145,7 +145,7 @@ namespace PribeTix
 		private void PelnevikCommReceiver_OnReceivingDataServer(object sender, EventArgs e)
 		{
             JsonReceiver notifier = (JsonReceiver)((PelnevikCommReceiver)sender).Notifier;
-            notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_IDLE));
+            notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.RECEIVING_DATA_SERVER));
 		}
 
 		/// <summary>
@@ -158,7 +158,7 @@ namespace PribeTix
 			if (DwlInterfaceManager.Instance.DwlInterface != null)
 			{
                 JsonReceiver notifier = (JsonReceiver)((PelnevikCommReceiver)sender).Notifier;
-                notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_DATAL_RECEIVED));
+                notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.SENDING_DATA_READER));
 				try
 				{
                     // The purge comes before the reply size and timeout are set, so stale bytes
@@ -171,7 +171,7 @@ namespace PribeTix
 					// ReplySize is a byte, so a reply can fill at most 255 of these 256 bytes.
 					byte[] buffer = new byte[256];
                     int bytesRead = DwlInterfaceManager.Instance.DwlInterface.Receive(buffer, 0, state.Frame.ReplySize);
-                    JsFrame frame = new JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_DATAL_SENT);
+                    JsFrame frame = new JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.SENDING_DATA_SERVER);
 					// No reply at all: the status is a timeout when there is no app protocol, and
 					// a handshake error only when both the test-point query (250 ms) and a fresh
 					// handshake (1000 ms) fail.
@@ -180,13 +180,13 @@ namespace PribeTix
                         Priteren.Protocol.Hardware.GuardusGx.IGuardusAppProtocol appP = DwlInterfaceManager.Instance.DwlInterface.GetGuardusAppProtocol();
 						if (appP == null)
 						{
-                            frame = new JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_RCV_TIMEOUT);
+                            frame = new JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.FAILURE_DOWNLOAD);
 						}
 						else if (appP.TPQuery(250) == false)
 						{
                             if (DwlInterfaceManager.Instance.DwlInterface.TPHandshake(m_handshakeMode, 1000) == false)
 							{	//If not found, return error
-                                frame = new JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_TPHANDSHAKE_ERROR_EARLY);
+                                frame = new JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.READER_OUT_INTERFACE);
 							}
 						}						
 					}
@@ -196,7 +196,7 @@ namespace PribeTix
 				}
 				catch (Exception)
 				{
-                    notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_ERROR_SENDING_GUARDUS_COMMAND));
+                    notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.PROBLEMS_LOCAL_COMMUNICATION));
 				}
 			}
 		}
@@ -251,7 +251,7 @@ namespace PribeTix
 				return;
 			}
             JsonReceiver notifier = (JsonReceiver)((PelnevikCommReceiver)sender).Notifier;
-            notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_DATAL_RECEIVED));
+            notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.SENDING_DATA_READER));
 			// Aquí solo entraremos ante el paso de comando GX (control C&C)
 			int bytesRead = 0;
 			byte[] buff = new byte[512];
@@ -271,7 +271,7 @@ namespace PribeTix
 					return;
 				}
 			}
-            notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_TPHANDSHAKE_ERROR_EARLY));
+            notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.READER_OUT_INTERFACE));
 		}
 
 		private void PelnevikCommReceiver_OnDliCommand(object sender, EventArgs e)
@@ -284,10 +284,10 @@ namespace PribeTix
 			switch (state.Frame.Param)
 			{
 				case 3:
-                    notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_CONECTION_CLOSED_BY_COMMAND));
+                    notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.END_COMMUNICATION_DOWNLOAD_OK));
 					break;
 				case 4:
-                    notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.ST_WBSV_ERROR_SENDING_GUARDUS_COMMAND));
+                    notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.PROBLEMS_LOCAL_COMMUNICATION));
 					break;
 				default:
 					break;

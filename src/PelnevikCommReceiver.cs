@@ -80,9 +80,8 @@ namespace PribeTix
 			SocketError errorCode;
 			PelnevikCommReceiverAsyncObject ctx = (PelnevikCommReceiverAsyncObject)ar.AsyncState;
 			int bytesReceived = ctx.Socket.EndReceive(ar, out errorCode);
-			// The TimeSpan is 1 day plus 250 ms, so a partial frame is discarded only after a gap
-			// that long.
-			if (m_packgedTimeout.Elapsed >= new TimeSpan(1, 0, 0, 0, 250))
+			// A partial frame is discarded after a gap of 250 ms.
+			if (m_packgedTimeout.Elapsed >= new TimeSpan(0, 0, 0, 0, 250))
 			{
 				ctx.Reset();
 			}

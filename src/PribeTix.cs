@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using System.Reflection;
 using AutoDownload;
 using Priteren.Common;
-using Priteren.Common.Structs;
+using static Priteren.Common.Structs;
 using WebSocket;
 using WebSocket.Json;
 
@@ -27,6 +27,9 @@ namespace PribeTix
 		private Dictionary<WebSocketComm, JsonReceiver> m_jsonReceivers;
 
 		private System.Threading.ManualResetEvent m_canceled;
+
+		// Tray balloons are shown from the UI thread
+		private System.Threading.SynchronizationContext m_uiContext;
 
 		private int m_tcpPort = 2001;
 		private int m_localTimeout = 5000;
@@ -66,6 +69,9 @@ namespace PribeTix
 				ContextMenu = this.m_menuSystray,
 				Visible = true
 			};
+			m_uiContext = new WindowsFormsSynchronizationContext();
+			// Under Mono a tray icon still shown when the loop ends keeps the process from exiting
+			Application.ApplicationExit += delegate { m_trayIcon.Visible = false; };
 
 			if (!Start())
 			{
@@ -132,6 +138,7 @@ namespace PribeTix
 			cc.WebSocketComm.OnDisconnected += this.WebSocketComm_OnDisconnected;
 
 			m_jsonReceivers.Add(cc.WebSocketComm, jsonReceiver);
+			jsonReceiver.SendJson(jFrame);
 		}
 
 		private JsDownloadInterface SearchForInterface()
@@ -161,7 +168,7 @@ namespace PribeTix
 
 			jsonReceiver.SendJson(jFrame);
 
-			jFrame.st = (int)STATE.IN_PROGRESS;
+			jFrame.st = (int)STATE.START_COMMUNICATION;
 
 			DwlInterfaceManager.Instance.DwlClose();
 
@@ -232,13 +239,13 @@ namespace PribeTix
 
 			if (!DwlInterfaceManager.Instance.DwlOpen()) 
 			{
-				jFrame.st = (int)STATE.OUT_FAILED;
+				jFrame.st = (int)STATE.COULD_NOT_START_COMMUNICATION_INTERFACE;
 			}
 			else if (jFrame.iface != null)
 			{
 				jFrame.iface.irSupport = DwlInterfaceManager.Instance.DwlInterface.IrSupport;
 			}
-			jFrame.cmd = (int)JSON_COMMAND.INFORMATION;
+			jFrame.cmd = (int)JSON_COMMAND.STATE;
 			jsonReceiver.SendJson(jFrame);
 		}
 
@@ -251,9 +258,9 @@ namespace PribeTix
 
 			try
 			{
-				jFrame.cmd = (int)JSON_COMMAND.INFORMATION;
+				jFrame.cmd = (int)JSON_COMMAND.STATE;
 
-				jFrame.st = (int)STATE.WAIT_IDENTIFIER;
+				jFrame.st = (int)STATE.WAITING_READ_IDENTIFIER;
 
 				for (; ; )
 				{
@@ -273,7 +280,7 @@ namespace PribeTix
 					}
 				}
 
-				jFrame.st = (int)STATE.IN_IDENTIFIER;
+				jFrame.st = (int)STATE.IDENTIFIER_READ;
 				jFrame.identifier = new JsIdentifier(identifierCode.ToString());
 				jsonReceiver.SendJson(jFrame);
 			}
@@ -291,7 +298,7 @@ namespace PribeTix
 
 			jsonReceiver.SendJson(jFrame);
 
-			jFrame.cmd = (int)JSON_COMMAND.INFORMATION;
+			jFrame.cmd = (int)JSON_COMMAND.STATE;
 
 			try
 			{
@@ -302,12 +309,12 @@ namespace PribeTix
 						// Send reader info...
 						if (DwlInterfaceManager.Instance.DwlInterface.GetGuardusAppProtocol().TPReadGuardusId(ref guardusId, m_localTimeout))
 						{
-							jFrame.st = (int)STATE.IN_IDENTIFY;
+							jFrame.st = (int)STATE.READER_INFO;
 							jFrame.reader = new JsReader((int)guardusId.Model
 																	, guardusId.SerialNumber.ToString()
 																	, guardusId.ApplicationFirmwareVersion.ToString()
 																	);
-							jFrame.cmd = (int)JSON_COMMAND.INFORMATION;
+							jFrame.cmd = (int)JSON_COMMAND.STATE;
 							jsonReceiver.SendJson(jFrame);
 							break;
 						}
@@ -356,8 +363,8 @@ namespace PribeTix
 			m_canceled.Set();
 			DwlInterfaceManager.Instance.DwlClose();
 
-			jFrame.cmd = (int)JSON_COMMAND.INFORMATION;
-			jFrame.st = (int)STATE.OUT_SUCCESS;
+			jFrame.cmd = (int)JSON_COMMAND.STATE;
+			jFrame.st = (int)STATE.FINALIZED_COMMUNICATION;
 			jsonReceiver.SendJson(jFrame);
 		}
 
@@ -436,7 +443,7 @@ namespace PribeTix
 			bool handshake = false;
 			JsFrame jFrame;
 
-			jFrame = new JsFrame((int)JSON_COMMAND.INFORMATION, (int)STATE.SEARCHING_DEVICE);
+			jFrame = new JsFrame((int)JSON_COMMAND.STATE, (int)STATE.TRYING_HANDSHAKE);
 
 			while (!handshake)
 			{
@@ -455,7 +462,7 @@ namespace PribeTix
 				jsonReceiver.SendJson(jFrame);
 				if (DwlInterfaceManager.Instance.DwlInterface.TPHandshake(m_handshakeMode, m_localTimeout))
 				{
-					jFrame.st = (int)STATE.CONNECTED;
+					jFrame.st = (int)STATE.HANDSHAKE_CONFIRMED;
 					jsonReceiver.SendJson(jFrame);
 					handshake = true;
 				}
@@ -484,8 +491,11 @@ namespace PribeTix
         {
 			if ((message != null) && (message.Length > 0))
 			{
-				m_trayIcon.BalloonTipText = message;
-				m_trayIcon.ShowBalloonTip(1);
+				m_uiContext.Post(delegate
+				{
+					m_trayIcon.BalloonTipText = message;
+					m_trayIcon.ShowBalloonTip(1);
+				}, null);
 			}
         }
     }

@@ -28,7 +28,7 @@ namespace PribeTix
         /// </summary>
         private void InitializeComponent ()
         {
-            var resources = new System.ComponentModel.ComponentResourceManager(typeof(PribeTix.fmSettings));
+            var resources = new System.ComponentModel.ComponentResourceManager(typeof(fmSettings));
             this.m_labelServerTcpPort = new System.Windows.Forms.Label();
             this.m_cbRunOnSystemStartup = new System.Windows.Forms.CheckBox();
             this.m_numServerTcpPort = new System.Windows.Forms.NumericUpDown();

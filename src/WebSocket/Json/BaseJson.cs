@@ -15,6 +15,15 @@ namespace WebSocket.Json
         STOP_INTERFACE = 5,
         STATE = 6,
         GET_SW_VERSION = 7,
+        CONNECTED = 8,
+    }
+
+    /// <summary>
+    /// Modules that report states on their own
+    /// </summary>
+    public enum MODLOAD
+    {
+        MOD_WEBSVR = 100,
     }
 
     /// <summary>
@@ -74,5 +83,7 @@ namespace WebSocket.Json
         IDENTIFIER_READ = 17,
         READER_OUT_INTERFACE = 18,
         READER_INFO = 19,
+        IDLE = 20,
+        OUT_NODEVICE = 21,
     }
 }
