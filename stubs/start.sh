@@ -6,10 +6,9 @@
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 bin="$root/src/bin/Debug/net48"
-[ -f "$bin/PribeTix.exe" ] || dotnet build "$root/src/PribeTix.csproj" >&2
+[ -f "$bin/PribeTix.exe" ] || dotnet build "$root/PribeTix.sln" >&2
 mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
 if [ -n "${PRIBETIX_APPSERVER:-}" ]; then
   sed -i "/name=\"AppServerAddress\"/,/<\/value>/ s|<value>.*</value>|<value>$PRIBETIX_APPSERVER</value>|" "$bin/PribeTix.exe.config"
 fi
-cd "$bin"
-if [ -n "${DISPLAY:-}" ]; then exec mono PribeTix.exe "$@"; else exec xvfb-run -a mono PribeTix.exe "$@"; fi
+if [ -n "${DISPLAY:-}" ]; then exec mono "$bin/PribeTix.exe" "$@"; else exec xvfb-run -a mono "$bin/PribeTix.exe" "$@"; fi
