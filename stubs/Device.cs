@@ -79,10 +79,16 @@ namespace Priteren.Communication
 			return device != null && device.TryGetValue(key, out value) ? value : null;
 		}
 
+		/// <summary>The file's values while this interface is open and plugged, else null.</summary>
+		private Dictionary<string, string> Opened()
+		{
+			return m_open ? Plugged() : null;
+		}
+
 		/// <summary>The file's values while this interface is open and a Guardus is on it.</summary>
 		internal Dictionary<string, string> Guardus()
 		{
-			Dictionary<string, string> device = m_open ? Plugged() : null;
+			Dictionary<string, string> device = Opened();
 			return Value(device, "serialNumber") != null ? device : null;
 		}
 
@@ -100,7 +106,7 @@ namespace Priteren.Communication
 
 		public bool IsOpen()
 		{
-			return m_open && Plugged() != null;
+			return Opened() != null;
 		}
 
 		public bool IrSupport
@@ -115,7 +121,7 @@ namespace Priteren.Communication
 
 		public bool GetInterfaceId(ref _InterfaceId id, int timeout)
 		{
-			string hardwareId = Value(m_open ? Plugged() : null, "interface");
+			string hardwareId = Value(Opened(), "interface");
 			if (hardwareId == null)
 			{
 				return false;
@@ -131,7 +137,7 @@ namespace Priteren.Communication
 
 		public bool TBFirst(ref _IdentifierCode identifierCode, int timeout)
 		{
-			string code = Value(m_open ? Plugged() : null, "identifier");
+			string code = Value(Opened(), "identifier");
 			if (code == null)
 			{
 				return false;

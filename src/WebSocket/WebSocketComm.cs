@@ -39,24 +39,14 @@ namespace WebSocket
 
 		private void SendFrame(Opcode opcode, byte[] payload)
 		{
-			byte[] header;
-			if (payload.Length < 126)
+			// Lengths of 126 and up follow in 2 or 8 bytes, big-endian
+			int extended = payload.Length < 126 ? 0 : payload.Length <= 0xFFFF ? 2 : 8;
+			byte[] header = new byte[2 + extended];
+			header[0] = (byte)(0x80 | (byte)opcode);
+			header[1] = (byte)(extended == 0 ? payload.Length : extended == 2 ? 126 : 127);
+			for (int i = 0; i < extended; i++)
 			{
-				header = new byte[] { (byte)(0x80 | (byte)opcode), (byte)payload.Length };
-			}
-			else if (payload.Length <= 0xFFFF)
-			{
-				header = new byte[] { (byte)(0x80 | (byte)opcode), 126, (byte)(payload.Length >> 8), (byte)payload.Length };
-			}
-			else
-			{
-				header = new byte[10];
-				header[0] = (byte)(0x80 | (byte)opcode);
-				header[1] = 127;
-				for (int i = 0; i < 8; i++)
-				{
-					header[9 - i] = (byte)((long)payload.Length >> (8 * i));
-				}
+				header[header.Length - 1 - i] = (byte)((long)payload.Length >> (8 * i));
 			}
 			try
 			{
