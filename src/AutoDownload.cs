@@ -179,7 +179,14 @@ namespace AutoDownload
 					catch (Exception ex)
 					{
 					}
-					Thread.Sleep(5000);
+					try
+					{
+						Thread.Sleep(5000);
+					}
+					catch (Exception ex)
+					{
+						break;
+					}
 				}
 			}
 		}

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using AutoDownload;
@@ -161,6 +162,44 @@ namespace PribeTix.Tests
 			finally
 			{
 				autoDownload.Stop();
+				DwlInterfaceManager.Instance.DwlClose();
+				Properties.Settings.Default.Reload();
+			}
+		}
+
+		[Fact]
+		public void AutoDownloadStoppedInItsWaitAfterAFailedConnectEndsItsWorker()
+		{
+			ResourcesManager.Language = "pt";
+			Properties.Settings.Default["AppServerAddress"] = "127.0.0.1";
+			Device.Plug(Device.Interface + Device.Guardus);
+			TrayMessages tray = new TrayMessages();
+			AutoDownload.AutoDownload autoDownload = new AutoDownload.AutoDownload(tray);
+			// The test host keeps an exception that escapes a thread from ending the process, so the
+			// worker that Start would make is made here, where such an exception can be seen
+			Exception escaped = null;
+			Thread worker = new Thread(() =>
+			{
+				try
+				{
+					typeof(AutoDownload.AutoDownload).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(autoDownload, null);
+				}
+				catch (TargetInvocationException e)
+				{
+					escaped = e.InnerException;
+				}
+			});
+			typeof(AutoDownload.AutoDownload).GetField("m_workTread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(autoDownload, worker);
+			worker.Start();
+			try
+			{
+				tray.WaitFor("Não foi possível conectar ao servidor!");
+				autoDownload.Stop();
+				Assert.True(worker.Join(10000));
+				Assert.Null(escaped);
+			}
+			finally
+			{
 				DwlInterfaceManager.Instance.DwlClose();
 				Properties.Settings.Default.Reload();
 			}
