@@ -102,10 +102,14 @@ namespace PribeTix.Tests
 			using (Socket server = listener.AcceptSocket())
 			{
 				BlockingCollection<byte[]> commands = new BlockingCollection<byte[]>();
+				ManualResetEvent received = new ManualResetEvent(false);
 				PelnevikCommReceiver receiver = new PelnevikCommReceiver(client.Client, null);
+				receiver.OnReceivingDataServer += (sender, e) => received.Set();
 				receiver.OnGuardusCommand += (sender, e) => commands.Add(((PelnevikCommReceiverAsyncObject)e).Frame.Data);
 				receiver.Start();
 				server.Send(AppServerSession.GuardusFrame, 0, 5, SocketFlags.None);
+				// The gap starts once the first part is received
+				Assert.True(received.WaitOne(3000));
 				Thread.Sleep(400);
 				server.Send(AppServerSession.GuardusFrame);
 				byte[] data;
@@ -188,7 +192,7 @@ namespace PribeTix.Tests
 				{
 					escaped = e.InnerException;
 				}
-			});
+			}) { IsBackground = true };
 			typeof(AutoDownload.AutoDownload).GetField("m_workTread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(autoDownload, worker);
 			worker.Start();
 			try

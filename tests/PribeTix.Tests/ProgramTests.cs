@@ -60,7 +60,7 @@ namespace PribeTix.Tests
 			Properties.Settings.Default.tcpPort = 2345;
 			using (RunningApp app = new RunningApp(automaticDownload: true))
 			{
-				app.ClickTray(0);
+				WaitHandle closed = app.ClickTray(0);
 				fmSettings form = app.WaitForForm<fmSettings>();
 				Assert.Equal("Configurações", form.Text);
 				Assert.Contains(form.Controls.Cast<Control>(), c => c.Text == "Executar na inicialização do sistema");
@@ -68,7 +68,7 @@ namespace PribeTix.Tests
 				Assert.Equal(2345m, form.ServerTcpPort);
 				Assert.True(form.AutomaticDownload);
 				form.Invoke((Action)(() => form.CancelButton.PerformClick()));
-				Thread.Sleep(500);
+				Assert.True(closed.WaitOne(10000));
 				Assert.False(form.Visible);
 				Assert.Equal(2345m, Properties.Settings.Default.tcpPort);
 			}
@@ -97,7 +97,7 @@ namespace PribeTix.Tests
 		{
 			using (RunningApp app = new RunningApp())
 			{
-				app.ClickTray(1);
+				WaitHandle closed = app.ClickTray(1);
 				FrameWorkForm.FormCustomAbout form = app.WaitForForm<FrameWorkForm.FormCustomAbout>();
 				string[] texts = form.Controls.Cast<Control>().Select(c => c.Text).ToArray();
 				Assert.Contains("PribeTix", texts);
@@ -106,6 +106,7 @@ namespace PribeTix.Tests
 				Assert.Contains("Version: 1.0.0.0", texts);
 				Assert.NotNull(form.Controls.OfType<PictureBox>().Single().Image);
 				form.Invoke((Action)(() => form.Close()));
+				Assert.True(closed.WaitOne(10000));
 			}
 		}
 

@@ -56,7 +56,7 @@ namespace PribeTix.Tests
 				Application.Run(app);
 				m_ended.Set();
 			});
-			Assert.True(ready.WaitOne(10000));
+			Assert.True(ready.WaitOne(10000), "The UI thread did not take the app: an earlier app's message loop still runs");
 		}
 
 		public void OnUi(Action action)
@@ -64,10 +64,17 @@ namespace PribeTix.Tests
 			m_invoker.BeginInvoke(action);
 		}
 
-		/// <summary>Clicks a tray menu item (0 Settings, 1 About, 2 Exit).</summary>
-		public void ClickTray(int item)
+		/// <summary>Clicks a tray menu item (0 Settings, 1 About, 2 Exit); the handle is set once the
+		/// click has returned, and with it the ShowDialog of the dialog it opens.</summary>
+		public WaitHandle ClickTray(int item)
 		{
-			OnUi(() => PribeTix.m_trayIcon.ContextMenu.MenuItems[item].PerformClick());
+			ManualResetEvent returned = new ManualResetEvent(false);
+			OnUi(() =>
+			{
+				PribeTix.m_trayIcon.ContextMenu.MenuItems[item].PerformClick();
+				returned.Set();
+			});
+			return returned;
 		}
 
 		public T WaitForForm<T>() where T : Form
@@ -93,11 +100,9 @@ namespace PribeTix.Tests
 
 		public void Dispose()
 		{
-			if (!m_ended.WaitOne(0))
-			{
-				Exit();
-			}
+			bool ended = m_ended.WaitOne(0) || Exit();
 			DwlInterfaceManager.Instance.DwlClose();
+			Assert.True(ended, "Exit from the tray did not end the app's message loop");
 		}
 
 		public static int FreePort()
@@ -247,7 +252,7 @@ namespace PribeTix.Tests
 				NetworkStream stream = client.GetStream();
 				byte[] greeting = Encoding.ASCII.GetBytes("test CONNECT R1Server\r\n");
 				stream.Write(greeting, 0, greeting.Length);
-				Thread.Sleep(500);
+				WaitUntilRead(client);
 				stream.ReadTimeout = 2000;
 				foreach (byte[] frame in frames)
 				{
@@ -268,6 +273,27 @@ namespace PribeTix.Tests
 				Thread.Sleep(200);
 			}
 			m_listener.Stop();
+		}
+
+		/// <summary>Waits until PribeTix has read the greeting, since a frame that comes with it is lost:
+		/// first nothing waits at this end of the connection, then nothing at PribeTix's.</summary>
+		private static void WaitUntilRead(TcpClient client)
+		{
+			string here = ProcAddress(client.Client.LocalEndPoint), there = ProcAddress(client.Client.RemoteEndPoint);
+			foreach (string[] end in new[] { new[] { here, there }, new[] { there, here } })
+			{
+				// A line of /proc/net/tcp: number, local and remote address, state, send:receive queue
+				for (int i = 0; i < 200 && !File.ReadAllLines("/proc/net/tcp").Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Any(f => f[1] == end[0] && f[2] == end[1] && f[4] == "00000000:00000000"); i++)
+				{
+					Thread.Sleep(50);
+				}
+			}
+		}
+
+		private static string ProcAddress(EndPoint end)
+		{
+			IPEndPoint ip = (IPEndPoint)end;
+			return BitConverter.ToUInt32(ip.Address.GetAddressBytes(), 0).ToString("X8") + ":" + ip.Port.ToString("X4");
 		}
 
 		public List<byte[]> Replies()

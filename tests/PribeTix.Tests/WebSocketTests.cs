@@ -73,9 +73,13 @@ namespace PribeTix.Tests
 					website.Send("{\"cmd\":1}");
 					website.Next(6, 1);
 				}
-				System.Threading.Thread.Sleep(1000);
-				Assert.Null(DwlInterfaceManager.Instance.DwlInterface);
+				// The interface is closed before AutoDownload resumes
+				for (int i = 0; i < 100 && PribeTix.m_trayIcon.BalloonTipText != "Download automático retomado"; i++)
+				{
+					System.Threading.Thread.Sleep(100);
+				}
 				Assert.Equal("Download automático retomado", PribeTix.m_trayIcon.BalloonTipText);
+				Assert.Null(DwlInterfaceManager.Instance.DwlInterface);
 				using (Website website = new Website(app.Port))
 				{
 					website.Send("{\"cmd\":7}");
