@@ -80,6 +80,11 @@ namespace PribeTix
 			SocketError errorCode;
 			PelnevikCommReceiverAsyncObject ctx = (PelnevikCommReceiverAsyncObject)ar.AsyncState;
 			int bytesReceived = ctx.Socket.EndReceive(ar, out errorCode);
+			// A receive of no bytes means the server closed the connection.
+			if (bytesReceived == 0)
+			{
+				m_running = false;
+			}
 			// A partial frame is discarded after a gap of 250 ms.
 			if (m_packgedTimeout.Elapsed >= new TimeSpan(0, 0, 0, 0, 250))
 			{
@@ -121,8 +126,8 @@ namespace PribeTix
 			}
 			catch (Exception ex)
 			{
-				// A failed re-arm ends the session; AutoDownload is polling IsRunning and will
-				// notice.
+				// A failed re-arm, like a closed connection, ends the session; AutoDownload is
+				// polling IsRunning and will notice.
 				m_running = false;
 			}
 		}

@@ -120,6 +120,21 @@ namespace PribeTix.Tests
 			listener.Stop();
 		}
 
+		[Fact]
+		public void AReceiverWhoseServerClosesTheConnectionStopsRunning()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			using (TcpClient client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+			{
+				PelnevikCommReceiver receiver = new PelnevikCommReceiver(client.Client, null);
+				receiver.Start();
+				listener.AcceptSocket().Close();
+				Assert.True(SpinWait.SpinUntil(() => !receiver.IsRunning, 10000));
+			}
+			listener.Stop();
+		}
+
 		private class TrayMessages : IListener
 		{
 			public readonly BlockingCollection<string> Messages = new BlockingCollection<string>();
