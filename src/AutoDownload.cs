@@ -170,6 +170,7 @@ namespace AutoDownload
                             {
                                 Thread.Sleep(1000);
                             }
+                            server.DisconnectFromPelnevikComm();
 						}
 						else
 						{

@@ -24,6 +24,7 @@ namespace PribeTix
             m_notification = new NotifyIcon()
             {
                 Visible = true,
+                ContextMenu = this,
                 Icon = System.Drawing.SystemIcons.Information,
                 BalloonTipText = "My long description...",
             };

@@ -75,12 +75,16 @@ namespace PribeTix
                 try
                 {
                     m_pelnevikComm = new TcpClient(serverAddress, tcpPort);
-                    StreamReader reader = new StreamReader(m_pelnevikComm.GetStream());
-                    // The server greets first with one text line; ReadLine blocks until it arrives
-                    // and returns null if the stream closes first, which throws and ends up in the
-                    // error path.
-                    string connectMsg = reader.ReadLine();
-                    if (!connectMsg.EndsWith("CONNECT R1Server"))
+                    NetworkStream stream = m_pelnevikComm.GetStream();
+                    // The server greets first with one text line, read a byte at a time so that a
+                    // frame sent right after it stays for the receiver. If the stream closes first,
+                    // the line is cut short and fails the check below.
+                    string connectMsg = "";
+                    for (int c = stream.ReadByte(); c >= 0 && c != '\n'; c = stream.ReadByte())
+                    {
+                        connectMsg += (char)c;
+                    }
+                    if (!connectMsg.TrimEnd('\r').EndsWith("CONNECT R1Server"))
                     {
                         m_pelnevikComm.Close();
                         // Runs after Close, so reading RemoteEndPoint may throw on its own; either
@@ -100,6 +104,7 @@ namespace PribeTix
                 }
                 catch (Exception)
                 {
+                    DisconnectFromPelnevikComm();
                     result = false;
                     jFrame.st = (int)WebSocket.Json.STATE.COULD_NOT_CONNECT_SERVER;
                 }
@@ -231,13 +236,13 @@ namespace PribeTix
                 buffer.AddData((uint)0);	//Host flags
                 buffer.AddData((ushort)128);
                 buffer.AddData("PribeTix");	//Host information
-				// The last byte reports the interface: 0 means none, 2 means a CGxProtocol
-				// subclass, and 1 means any other protocol.
+				// The last byte reports the interface: 0 means no interface, 2 means a CGxProtocol
+				// subclass, and 1 means any other protocol or none.
 				if (DwlInterfaceManager.Instance.DwlInterface == null)
 				{
 					buffer.AddData((byte)0);
 				}
-                else if (DwlInterfaceManager.Instance.DwlInterface.GetGuardusAppProtocol().GetType().IsSubclassOf(typeof(Priteren.Protocol.Hardware.GuardusGx.CGxProtocol)))
+                else if (DwlInterfaceManager.Instance.DwlInterface.GetGuardusAppProtocol() != null && DwlInterfaceManager.Instance.DwlInterface.GetGuardusAppProtocol().GetType().IsSubclassOf(typeof(Priteren.Protocol.Hardware.GuardusGx.CGxProtocol)))
 				{
 					buffer.AddData((byte)2);
 				}
@@ -255,6 +260,11 @@ namespace PribeTix
 			// Aquí solo entraremos ante el paso de comando GX (control C&C)
 			int bytesRead = 0;
 			byte[] buff = new byte[512];
+			if (DwlInterfaceManager.Instance.DwlInterface == null)
+			{	// No interface open: reported as the Guardus handler reports a failed interface
+				notifier.SendJson(new WebSocket.Json.JsFrame((int)WebSocket.Json.MODLOAD.MOD_WEBSVR, (int)WebSocket.Json.STATE.PROBLEMS_LOCAL_COMMUNICATION));
+				return;
+			}
             DwlInterfaceManager.Instance.DwlInterface.Purge();
             DwlInterfaceManager.Instance.DwlInterface.Send(state.GxBuffer, 0, state.GxBuffer.Length);
 			// Gives the device 5 ms to start answering before bytes are read one at a time.

@@ -91,32 +91,44 @@ namespace PribeTix
 				ctx.Reset();
 			}
 			m_packgedTimeout.Restart();
-			int processResult = ctx.Process(m_rcvBuffer, 0, bytesReceived);
-			// Process returns 0xFFFF for a Guardus frame, which is dispatched only when its CRC
-			// matches, 0xFFFE for a GX frame, and 0xFFFD for a DLI frame. Any other value means
-			// the frame is incomplete and the receive simply continues.
-			if (processResult == 0xFFFF)
+			// One read may carry more than one frame: after each completed frame the bytes that
+			// follow it are processed in turn, while the session runs.
+			int offset = 0;
+			do
 			{
-				if (ctx.Frame.CheckCrc() == true && OnGuardusCommand != null)
+				int processResult = ctx.Process(m_rcvBuffer, offset, bytesReceived - offset);
+				offset = bytesReceived - ctx.Unprocessed;
+				// Process returns 0xFFFF for a Guardus frame, which is dispatched only when its CRC
+				// matches, 0xFFFE for a GX frame, and 0xFFFD for a DLI frame. Any other value means
+				// the frame is incomplete and the receive simply continues.
+				if (processResult == 0xFFFF)
 				{
-					OnGuardusCommand(this, ctx);
+					if (ctx.Frame.CheckCrc() == true && OnGuardusCommand != null)
+					{
+						OnGuardusCommand(this, ctx);
+					}
+					m_guardusTimeout.Restart();
+					ctx.Reset();
 				}
-				m_guardusTimeout.Restart();
-				ctx.Reset();
-			}
-            else if (processResult == 0xFFFE)
-			{	//Both, pelnevik & sw, need to know that a "special" command has been used or they could fail
-				if (OnGxCommand != null)
+				else if (processResult == 0xFFFE)
+				{	//Both, pelnevik & sw, need to know that a "special" command has been used or they could fail
+					if (OnGxCommand != null)
+					{
+						OnGxCommand(this, ctx);
+					}
+					m_guardusTimeout.Restart();
+					ctx.Reset();
+				}
+				else if (processResult == 0xFFFD)
 				{
-					OnGxCommand(this, ctx);
+					if (OnDliCommand != null)
+					{
+						OnDliCommand(this, ctx);
+					}
+					ctx.Reset();
 				}
-				m_guardusTimeout.Restart();
-				ctx.Reset();
 			}
-			else if (processResult == 0xFFFD && OnDliCommand != null)
-			{
-				OnDliCommand(this, ctx);
-			}
+			while (offset < bytesReceived && m_running);
 			try
 			{
 				if (m_running == true)

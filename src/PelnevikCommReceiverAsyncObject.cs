@@ -17,10 +17,19 @@ namespace PribeTix
 
 		private int m_step;
 		private int m_dataIndex;
+		private int m_unprocessed;
 
 		public byte[] GxBuffer
 		{
 			get { return m_gxProtocolBufffer.ToArray(); }
+		}
+
+		/// <summary>
+		/// Bytes of the last buffer left after the frame that Process completed.
+		/// </summary>
+		public int Unprocessed
+		{
+			get { return m_unprocessed; }
 		}
 
 		public Socket Socket
@@ -48,7 +57,8 @@ namespace PribeTix
 
 		public int Process(byte[] buffer, int offset, int length)
 		{
-			while (length > 0)
+			// Stops at a completed frame, leaving the bytes after it for the next call.
+			while (length > 0 && m_step < ST_Dli_COMPLETED)
 			{
 				byte data = buffer[offset++];
 				length--;
@@ -101,6 +111,10 @@ namespace PribeTix
 						m_pelnevikCommTcpFrame.Data = new byte[m_pelnevikCommTcpFrame.DataLen];
 						m_dataIndex = 0;
 						m_step++;
+						if (data == 0)
+						{	// No data: the next byte is the CRC
+							m_step++;
+						}
 						break;
 
 					case 6: // Data
@@ -136,6 +150,7 @@ namespace PribeTix
 				}
 
 			}
+			m_unprocessed = length;
 			return m_step;
 		}
 	}

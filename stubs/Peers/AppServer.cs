@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Priteren.Common.CRC;
 
 namespace Peers
@@ -34,9 +33,6 @@ namespace Peers
 		{
 			byte[] greeting = Encoding.ASCII.GetBytes("AppServer CONNECT R1Server\r\n");
 			stream.Write(greeting, 0, greeting.Length);
-			// PribeTix reads the greeting through a buffered reader, which would swallow a frame
-			// that arrives with it
-			Thread.Sleep(500);
 			foreach (string line in File.ReadAllLines(framesFile))
 			{
 				string hex = line.Split('#')[0].Trim();

@@ -91,10 +91,15 @@ namespace PribeTix.Tests
 			parser.Reset();
 			Assert.Equal(0xFFFD, parser.Process(new byte[] { 0x5A, 0x03, 0x8D }, 0, 3));
 			Assert.Equal(3, parser.Frame.Param);
+
+			parser.Reset();
+			byte[] noData = { 0x5A, 0x02, 0x03, 0xE8, 0x03, 0x00, 0xA2 };
+			Assert.Equal(0xFFFF, parser.Process(noData, 0, noData.Length));
+			Assert.True(parser.Frame.CheckCrc());
 		}
 
 		[Fact]
-		public void AStalePartialFrameIsDroppedAfter250Milliseconds()
+		public void AStalePartialFrameIsDroppedAfter250MillisecondsAndEachFrameOfAReadIsDispatched()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -106,18 +111,33 @@ namespace PribeTix.Tests
 				PelnevikCommReceiver receiver = new PelnevikCommReceiver(client.Client, null);
 				receiver.OnReceivingDataServer += (sender, e) => received.Set();
 				receiver.OnGuardusCommand += (sender, e) => commands.Add(((PelnevikCommReceiverAsyncObject)e).Frame.Data);
+				receiver.OnGxCommand += (sender, e) => commands.Add(((PelnevikCommReceiverAsyncObject)e).GxBuffer);
 				receiver.Start();
 				server.Send(AppServerSession.GuardusFrame, 0, 5, SocketFlags.None);
 				// The gap starts once the first part is received
 				Assert.True(received.WaitOne(3000));
 				Thread.Sleep(400);
-				server.Send(AppServerSession.GuardusFrame);
+				server.Send(AppServerSession.GuardusFrame.Concat(GxFrame).ToArray());
 				byte[] data;
 				Assert.True(commands.TryTake(out data, 3000));
 				Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44 }, data);
+				Assert.True(commands.TryTake(out data, 3000));
+				Assert.Equal(GxFrame, data);
 				receiver.Stop();
 			}
 			listener.Stop();
+		}
+
+		[Fact]
+		public void AGxFrameWhileNoInterfaceIsOpenReportsAProblemInLocalCommunication()
+		{
+			ResourcesManager.Language = "pt";
+			DwlInterfaceManager.Instance.DwlClose();
+			AppServerSession server = new AppServerSession(0, GxFrame);
+			TrayMessages tray = new TrayMessages();
+			new PelnevikCommCommunicationServer().ConnectToPelnevikComm(new AutoDownload.AutoDownload.JsonReceiverCallBack(new AutoDownload.AutoDownload(tray)), "127.0.0.1", server.Port);
+			tray.WaitFor("Problemas na comunicação local!");
+			Assert.Empty(server.Replies()[0]);
 		}
 
 		[Fact]

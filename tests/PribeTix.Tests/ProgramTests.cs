@@ -60,6 +60,9 @@ namespace PribeTix.Tests
 			Properties.Settings.Default.tcpPort = 2345;
 			using (RunningApp app = new RunningApp(automaticDownload: true))
 			{
+				// The menu's own tray icon opens the menu too
+				NotifyIcon menuIcon = (NotifyIcon)typeof(MenuSystray).GetField("m_notification", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PribeTix.m_trayIcon.ContextMenu);
+				Assert.Same(PribeTix.m_trayIcon.ContextMenu, menuIcon.ContextMenu);
 				WaitHandle closed = app.ClickTray(0);
 				fmSettings form = app.WaitForForm<fmSettings>();
 				Assert.Equal("Configurações", form.Text);

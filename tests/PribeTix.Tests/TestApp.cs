@@ -250,13 +250,14 @@ namespace PribeTix.Tests
 			using (TcpClient client = m_listener.AcceptTcpClient())
 			{
 				NetworkStream stream = client.GetStream();
+				// The greeting goes out in one write with the first frame, which PribeTix must not lose
 				byte[] greeting = Encoding.ASCII.GetBytes("test CONNECT R1Server\r\n");
-				stream.Write(greeting, 0, greeting.Length);
-				WaitUntilRead(client);
 				stream.ReadTimeout = 2000;
 				foreach (byte[] frame in frames)
 				{
-					stream.Write(frame, 0, frame.Length);
+					byte[] bytes = greeting.Concat(frame).ToArray();
+					greeting = new byte[0];
+					stream.Write(bytes, 0, bytes.Length);
 					byte[] buffer = new byte[512];
 					int read;
 					try
@@ -273,27 +274,6 @@ namespace PribeTix.Tests
 				Thread.Sleep(200);
 			}
 			m_listener.Stop();
-		}
-
-		/// <summary>Waits until PribeTix has read the greeting, since a frame that comes with it is lost:
-		/// first nothing waits at this end of the connection, then nothing at PribeTix's.</summary>
-		private static void WaitUntilRead(TcpClient client)
-		{
-			string here = ProcAddress(client.Client.LocalEndPoint), there = ProcAddress(client.Client.RemoteEndPoint);
-			foreach (string[] end in new[] { new[] { here, there }, new[] { there, here } })
-			{
-				// A line of /proc/net/tcp: number, local and remote address, state, send:receive queue
-				for (int i = 0; i < 200 && !File.ReadAllLines("/proc/net/tcp").Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Any(f => f[1] == end[0] && f[2] == end[1] && f[4] == "00000000:00000000"); i++)
-				{
-					Thread.Sleep(50);
-				}
-			}
-		}
-
-		private static string ProcAddress(EndPoint end)
-		{
-			IPEndPoint ip = (IPEndPoint)end;
-			return BitConverter.ToUInt32(ip.Address.GetAddressBytes(), 0).ToString("X8") + ":" + ip.Port.ToString("X4");
 		}
 
 		public List<byte[]> Replies()
