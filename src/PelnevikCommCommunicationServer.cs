@@ -98,7 +98,6 @@ namespace PribeTix
                     m_pelnevikCommReceiver.OnGuardusCommand += new EventHandler(PelnevikCommReceiver_OnGuardusCommand);
                     m_pelnevikCommReceiver.OnGxCommand += new EventHandler(PelnevikCommReceiver_OnGxCommand);
                     m_pelnevikCommReceiver.OnDliCommand += new EventHandler(PelnevikCommReceiver_OnDliCommand);
-                    m_pelnevikCommReceiver.Start();
                     jFrame.st = (int)WebSocket.Json.STATE.CONNECTED_TO_SERVER;
                     result = true;
                 }
@@ -110,6 +109,12 @@ namespace PribeTix
                 }
             // Sent on both paths, with st set to CONNECTED_TO_SERVER or COULD_NOT_CONNECT_SERVER.
             jsonReceiver.SendJson(jFrame);
+            // The receive loop starts once CONNECTED_TO_SERVER is out, so that the states of a
+            // frame that came with the greeting follow it.
+            if (result)
+            {
+                m_pelnevikCommReceiver.Start();
+            }
 			return result;
 		}
 
