@@ -98,10 +98,9 @@ namespace PribeTix
 			{
 				int processResult = ctx.Process(m_rcvBuffer, offset, bytesReceived - offset);
 				offset = bytesReceived - ctx.Unprocessed;
-				// Process returns 0xFFFF for a Guardus frame, which is dispatched only when its CRC
-				// matches, 0xFFFE for a GX frame, and 0xFFFD for a DLI frame. Any other value means
-				// the frame is incomplete and the receive simply continues.
-				if (processResult == 0xFFFF)
+				// A Guardus frame is dispatched only when its CRC matches. Any other step means the
+				// frame is incomplete and the receive simply continues.
+				if (processResult == PelnevikCommReceiverAsyncObject.ST_COMPLETED)
 				{
 					if (ctx.Frame.CheckCrc() == true && OnGuardusCommand != null)
 					{
@@ -110,7 +109,7 @@ namespace PribeTix
 					m_guardusTimeout.Restart();
 					ctx.Reset();
 				}
-				else if (processResult == 0xFFFE)
+				else if (processResult == PelnevikCommReceiverAsyncObject.ST_GX_COMPLETED)
 				{	//Both, pelnevik & sw, need to know that a "special" command has been used or they could fail
 					if (OnGxCommand != null)
 					{
@@ -119,7 +118,7 @@ namespace PribeTix
 					m_guardusTimeout.Restart();
 					ctx.Reset();
 				}
-				else if (processResult == 0xFFFD)
+				else if (processResult == PelnevikCommReceiverAsyncObject.ST_Dli_COMPLETED)
 				{
 					if (OnDliCommand != null)
 					{
