@@ -18,7 +18,7 @@ namespace AutoDownload
 		public static readonly ulong SERIAL_ALL = ulong.MinValue;
 		public static readonly ulong SERIAL_NONE = ulong.MaxValue;
 
-		private Thread m_workTread;
+		private Thread m_workThread;
 		private bool m_stopped;
 		private int m_paused;
 		private IListener m_listener;
@@ -38,14 +38,14 @@ namespace AutoDownload
 
 		public void Start()
 		{
-			if (m_workTread != null)
+			if (m_workThread != null)
 			{	//Already started
 				throw new Exception("AutoDownload is already running");
 			}
 			m_stopped = false;
-			m_workTread = new Thread(new ThreadStart(Run));
-			m_workTread.IsBackground = true;
-			m_workTread.Start();
+			m_workThread = new Thread(new ThreadStart(Run));
+			m_workThread.IsBackground = true;
+			m_workThread.Start();
             SendCallbackMessage(ResourcesManager.GetString("strAutoDownloadStarted"));
 		}
 
@@ -54,11 +54,11 @@ namespace AutoDownload
 			m_stopped = true;
 			// After a 500 ms grace period the thread is interrupted, which breaks it out of its
 			// sleep.
-			if (m_workTread != null && m_workTread.Join(500) == false)
+			if (m_workThread != null && m_workThread.Join(500) == false)
 			{
-				m_workTread.Interrupt();
+				m_workThread.Interrupt();
 			}
-			m_workTread = null;
+			m_workThread = null;
 		}
 
 		public void Pause()
@@ -67,7 +67,7 @@ namespace AutoDownload
 			// and Resume shortens that to 5 ticks (roughly 15 s).
 			m_paused = 50;
 			DwlInterfaceManager.Instance.DwlClose();
-			if (m_workTread != null)
+			if (m_workThread != null)
 			{
                 SendCallbackMessage(ResourcesManager.GetString("strAutoDownloadPaused"));
 			}
@@ -76,7 +76,7 @@ namespace AutoDownload
 		public void Resume()
 		{
 			m_paused = 5;
-			if (m_workTread != null)
+			if (m_workThread != null)
 			{
                 SendCallbackMessage(ResourcesManager.GetString("strAutoDownloadResumed"));
 			}
@@ -158,7 +158,7 @@ namespace AutoDownload
                             message = string.Format("{0} : {1}", message, guardusId.SerialNumber.ToString('F'));
 							SendCallbackMessage(message);
 							serialNumber = guardusId.SerialNumber.SerialNumber;
-                            // Connect to PelnevikCom
+                            // Connect to PelnevikComm
                             JsonReceiverCallBack callback = new JsonReceiverCallBack(this);
                             PelnevikCommCommunicationServer server = new PelnevikCommCommunicationServer();
                             // Blocks while the session runs. If the connect fails, PelnevikCommReceiver

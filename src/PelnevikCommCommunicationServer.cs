@@ -126,12 +126,12 @@ namespace PribeTix
         private bool TcpIsConnected(Socket socket)
         {
             bool result;
-            byte[] poolBuffer = new byte[1];
+            byte[] peekBuffer = new byte[1];
             bool oldBlockingState = socket.Blocking;
             try
             {
                 socket.Blocking = false;
-                result = (socket.Receive(poolBuffer, 0, 1, SocketFlags.Peek) > 0);
+                result = (socket.Receive(peekBuffer, 0, 1, SocketFlags.Peek) > 0);
             }
             catch (SocketException)
             {

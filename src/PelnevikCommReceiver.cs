@@ -13,7 +13,7 @@ namespace PribeTix
 		// Atributos de la clase
 		byte[] m_rcvBuffer;
 		bool m_running;
-		Stopwatch m_packgedTimeout;
+		Stopwatch m_packetTimeout;
 		Stopwatch m_guardusTimeout;
 		private Socket m_socket;
 		private object m_notifier;
@@ -42,9 +42,9 @@ namespace PribeTix
 		public PelnevikCommReceiver(Socket socket, object notifier)
 		{
 			m_rcvBuffer = new byte[1024];
-			m_packgedTimeout = new Stopwatch();
+			m_packetTimeout = new Stopwatch();
 			m_guardusTimeout = new Stopwatch();
-			m_packgedTimeout.Start();
+			m_packetTimeout.Start();
 			m_guardusTimeout.Start();
 			m_socket = socket;
 			m_notifier = notifier;
@@ -68,7 +68,7 @@ namespace PribeTix
 		}
 
 		/// <summary>
-		/// Método donde eventlee eventos de datos recibidos y procesa los datos en consecuencia
+		/// Método donde lee eventos de datos recibidos y procesa los datos en consecuencia
 		/// </summary>
 		/// <param name="ar"></param>
 		public void AsyncReceiver(IAsyncResult ar)
@@ -86,11 +86,11 @@ namespace PribeTix
 				m_running = false;
 			}
 			// A partial frame is discarded after a gap of 250 ms.
-			if (m_packgedTimeout.Elapsed >= new TimeSpan(0, 0, 0, 0, 250))
+			if (m_packetTimeout.Elapsed >= new TimeSpan(0, 0, 0, 0, 250))
 			{
 				ctx.Reset();
 			}
-			m_packgedTimeout.Restart();
+			m_packetTimeout.Restart();
 			// One read may carry more than one frame: after each completed frame the bytes that
 			// follow it are processed in turn, while the session runs.
 			int offset = 0;

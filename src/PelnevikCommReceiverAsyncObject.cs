@@ -13,7 +13,7 @@ namespace PribeTix
 
 		private Socket m_socket;
 		private PelnevikCommTcpFrame m_pelnevikCommTcpFrame;
-		private List<byte> m_gxProtocolBufffer;
+		private List<byte> m_gxProtocolBuffer;
 
 		private int m_step;
 		private int m_dataIndex;
@@ -21,7 +21,7 @@ namespace PribeTix
 
 		public byte[] GxBuffer
 		{
-			get { return m_gxProtocolBufffer.ToArray(); }
+			get { return m_gxProtocolBuffer.ToArray(); }
 		}
 
 		/// <summary>
@@ -46,7 +46,7 @@ namespace PribeTix
 		{
 			this.m_socket = socket;
 			this.m_pelnevikCommTcpFrame = new PelnevikCommTcpFrame();
-			this.m_gxProtocolBufffer = new List<byte>();
+			this.m_gxProtocolBuffer = new List<byte>();
 		}
 
 		public void Reset()
@@ -73,8 +73,8 @@ namespace PribeTix
 						}
 						else if (0xc0 == data)
 						{
-							m_gxProtocolBufffer.Clear();
-							m_gxProtocolBufffer.Add(0xc0);
+							m_gxProtocolBuffer.Clear();
+							m_gxProtocolBuffer.Add(0xc0);
 							m_step = ST_GX_PROTOCOL;
 						}
 						break;
@@ -138,7 +138,7 @@ namespace PribeTix
 						break;
 
 					case ST_GX_PROTOCOL: // 128
-						m_gxProtocolBufffer.Add(data);
+						m_gxProtocolBuffer.Add(data);
 						if (data == 0xc1)
 						{
 							m_step = ST_GX_COMPLETED;

@@ -29,7 +29,7 @@ namespace PribeTix
             set { m_numServerTcpPort.Value = value; }
         }
 
-        public string DownlaodInterface
+        public string DownloadInterface
         {
             get { return m_labelDownloadInterface.Text; }
             set { m_labelDownloadInterface.Text = value; }
@@ -49,7 +49,7 @@ namespace PribeTix
         }
         #endregion
 
-        #region Constructures
+        #region Constructors
         public fmSettings ()
         {
             InitializeComponent ();

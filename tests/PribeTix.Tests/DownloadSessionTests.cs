@@ -228,7 +228,7 @@ namespace PribeTix.Tests
 					escaped = e.InnerException;
 				}
 			}) { IsBackground = true };
-			typeof(AutoDownload.AutoDownload).GetField("m_workTread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(autoDownload, worker);
+			typeof(AutoDownload.AutoDownload).GetField("m_workThread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(autoDownload, worker);
 			worker.Start();
 			try
 			{

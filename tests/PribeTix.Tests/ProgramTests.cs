@@ -86,7 +86,7 @@ namespace PribeTix.Tests
 			autoDownload.Start();
 			try
 			{
-				Thread worker = (Thread)typeof(AutoDownload.AutoDownload).GetField("m_workTread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(autoDownload);
+				Thread worker = (Thread)typeof(AutoDownload.AutoDownload).GetField("m_workThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(autoDownload);
 				Assert.True(worker.IsBackground);
 			}
 			finally
