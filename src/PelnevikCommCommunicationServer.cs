@@ -149,8 +149,8 @@ namespace PribeTix
         }
 
 		/// <summary>
-		/// Raised at the start of every receive completion, so the notifier is returned to idle
-		/// before each frame is handled.
+		/// Raised at the start of every receive completion, so the notifier reports
+		/// RECEIVING_DATA_SERVER before each frame is handled.
 		/// </summary>
 		private void PelnevikCommReceiver_OnReceivingDataServer(object sender, EventArgs e)
 		{

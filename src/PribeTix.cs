@@ -123,7 +123,6 @@ namespace PribeTix
 		{
 			m_autoDownload.Pause();
 
-			WebSocketServer sv = (WebSocketServer)sender;
 			WebSocketServer.OnClientConnectedArgs cc = (WebSocketServer.OnClientConnectedArgs)e;
 
 			JsFrame jFrame;
@@ -370,10 +369,8 @@ namespace PribeTix
 
 		private void ProcessGetVersion(JsonReceiver jsonReceiver, JsFrame jFrame)
 		{
-			Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-			System.Reflection.AssemblyFileVersionAttribute fileVersion = (System.Reflection.AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(assembly, typeof(System.Reflection.AssemblyFileVersionAttribute), false);
-			String strVersion = fileVersion.Version;
-			jFrame.version = strVersion;
+			AssemblyFileVersionAttribute fileVersion = (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyFileVersionAttribute), false);
+			jFrame.version = fileVersion.Version;
 			jsonReceiver.SendJson(jFrame);
 		}
 
